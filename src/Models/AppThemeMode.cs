@@ -1,0 +1,7 @@
+namespace NorvoVo.Models;
+
+public enum AppThemeMode
+{
+    Light,
+    Dark
+}

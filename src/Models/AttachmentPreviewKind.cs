@@ -1,0 +1,10 @@
+namespace NorvoVo.Models;
+
+public enum AttachmentPreviewKind
+{
+    Text,
+    Html,
+    Image,
+    Pdf,
+    Unsupported
+}

@@ -1,0 +1,8 @@
+namespace NorvoVo.Models;
+
+public enum EmailBodyMode
+{
+    Rendered,
+    PlainText,
+    RawSource
+}
