@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -220,14 +221,15 @@ img { max-width: 100%; max-height: calc(100vh - 32px); object-fit: contain; box-
     {
         try
         {
-            // Strict UTF-8 is tried first; on failure the file is reread with the system default
-            // encoding, with byte order mark detection allowed to override it.
-            return File.ReadAllText(filePath, Encoding.UTF8);
+            // Strict UTF-8 is tried first; on failure the file is reread with the system's ANSI
+            // code page, with byte order mark detection allowed to override it.
+            return File.ReadAllText(filePath, new UTF8Encoding(false, true));
         }
         catch
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             using var stream = File.OpenRead(filePath);
-            using var reader = new StreamReader(stream, Encoding.Default, true);
+            using var reader = new StreamReader(stream, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage), true);
             return reader.ReadToEnd();
         }
     }
@@ -336,10 +338,21 @@ img { max-width: 100%; max-height: calc(100vh - 32px); object-fit: contain; box-
             foreach (var row in rows)
             {
                 sb.AppendLine("<tr>");
-                // Cells are emitted in document order with no gap filling, so a row that skips
-                // columns shifts its later values left.
+                // Empty cells are left out of the XML, so each cell goes to the column of its
+                // reference (r="C1") with empty cells in the gap; a cell without one takes the next.
+                var column = 0;
                 foreach (var cell in row.Elements().Where(element => element.Name.LocalName == "c"))
                 {
+                    var reference = cell.Attribute("r")?.Value;
+                    var target = reference == null
+                        ? column
+                        : reference.TakeWhile(char.IsAsciiLetter).Aggregate(0, (index, letter) => index * 26 + char.ToUpperInvariant(letter) - 'A' + 1) - 1;
+                    for (; column < target; column++)
+                    {
+                        sb.AppendLine("<td></td>");
+                    }
+
+                    column++;
                     sb.Append("<td>");
                     sb.Append(Encode(ReadCellValue(cell, sharedStrings)));
                     sb.AppendLine("</td>");
@@ -482,7 +495,7 @@ img { max-width: 100%; max-height: calc(100vh - 32px); object-fit: contain; box-
             {
                 // The sz value is in half-points; for example, 23 becomes "11.5pt" and 24 becomes
                 // "12pt".
-                styleParts.Add("font-size:" + (sizeValue / 2.0).ToString("0.#") + "pt");
+                styleParts.Add("font-size:" + (sizeValue / 2.0).ToString("0.#", CultureInfo.InvariantCulture) + "pt");
             }
 
             if (styleParts.Count == 0)

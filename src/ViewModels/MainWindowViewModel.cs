@@ -476,7 +476,8 @@ namespace NorvoVo.ViewModels
 
             try
             {
-                using ZipArchive archive = ZipFile.Open(zipPath, ZipArchiveMode.Create);
+                // File.Create replaces a file that the save dialog has already asked to overwrite.
+                using ZipArchive archive = new ZipArchive(File.Create(zipPath), ZipArchiveMode.Create);
                 // Entry names are deduplicated case-insensitively, so "A.txt" and "a.txt" cannot
                 // both appear as separate entries.
                 var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
