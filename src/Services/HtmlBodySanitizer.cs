@@ -9,8 +9,8 @@ namespace NorvoVo.Services;
 /// </summary>
 public static class HtmlBodySanitizer
 {
-    private const string BlockedPolicy = "default-src 'none'; img-src data: cid:; style-src 'unsafe-inline' data:; font-src data:; media-src data:";
-    private const string AllowedPolicy = "default-src 'none'; img-src data: cid: http: https:; style-src 'unsafe-inline' data: http: https:; font-src data: http: https:; media-src data: http: https:";
+    private const string BlockedPolicy = "default-src 'none'; img-src data:; style-src 'unsafe-inline' data:; font-src data:; media-src data:";
+    private const string AllowedPolicy = "default-src 'none'; img-src data: http: https:; style-src 'unsafe-inline' data: http: https:; font-src data: http: https:; media-src data: http: https:";
 
     public static string Sanitize(string html, bool allowRemoteContent)
     {

@@ -95,7 +95,7 @@ public class MainWindowViewModelTests
         string path = TestMail.Write(TestMail.Message("Outer", null, Html, ("inner.eml", "message/rfc822", attached)));
         MainWindowViewModel viewModel = TestMail.CreateViewModel();
         viewModel.LoadFile(path);
-        Assert.Contains("img-src data: cid: http: https:", viewModel.HtmlBodyForRendering);
+        Assert.Contains("img-src data: http: https:", viewModel.HtmlBodyForRendering);
 
         viewModel.AllowRemoteContent = false;
 
@@ -103,15 +103,15 @@ public class MainWindowViewModelTests
         viewModel.PreviewAttachmentCommand.Execute(null);
         foreach (string page in new[] { viewModel.HtmlBodyForRendering, viewModel.AttachmentPreviewHtml })
         {
-            Assert.Contains("content=\"default-src 'none'; img-src data: cid:; style-src 'unsafe-inline' data:; font-src data:; media-src data:\"", page);
+            Assert.Contains("content=\"default-src 'none'; img-src data:; style-src 'unsafe-inline' data:; font-src data:; media-src data:\"", page);
             Assert.Contains("p{color:red}", page);
         }
 
         // The open preview is rebuilt with the new setting.
         viewModel.AllowRemoteContent = true;
 
-        Assert.Contains("img-src data: cid: http: https:", viewModel.HtmlBodyForRendering);
-        Assert.Contains("img-src data: cid: http: https:", viewModel.AttachmentPreviewHtml);
+        Assert.Contains("img-src data: http: https:", viewModel.HtmlBodyForRendering);
+        Assert.Contains("img-src data: http: https:", viewModel.AttachmentPreviewHtml);
         Assert.True(viewModel.IsPreviewTabOpen);
     }
 
