@@ -567,11 +567,19 @@ namespace NorvoVo.ViewModels
                 return;
             }
 
-            // UseShellExecute hands the file to the application associated with its type.
-            Process.Start(new ProcessStartInfo(filePath)
+            try
             {
-                UseShellExecute = true
-            });
+                // UseShellExecute hands the file to the application associated with its type.
+                Process.Start(new ProcessStartInfo(filePath)
+                {
+                    UseShellExecute = true
+                });
+            }
+            catch (Exception ex)
+            {
+                _dialogService.ShowError("The preview file could not be opened externally.", ex);
+                StatusMessage = "Failed to open the preview externally.";
+            }
         }
 
         private void RaiseAttachmentCommandStates()
