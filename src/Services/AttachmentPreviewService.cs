@@ -575,19 +575,19 @@ img { max-width: 100%; max-height: calc(100vh - 32px); object-fit: contain; box-
                 return string.Concat(cell.Descendants().Where(element => element.Name.LocalName == "t").Select(element => element.Value));
             }
 
-            var valueNode = cell.Elements().FirstOrDefault(element => element.Name.LocalName == "v")?.Value;
-            if (string.IsNullOrWhiteSpace(valueNode)) return string.Empty;
+            var value = cell.Elements().FirstOrDefault(element => element.Name.LocalName == "v")?.Value;
+            if (string.IsNullOrWhiteSpace(value)) return string.Empty;
             // An index outside the table falls through and shows the raw number instead of
             // throwing.
-            if (type == "s" && int.TryParse(valueNode, out var index) && index >= 0 && index < sharedStrings.Count)
+            if (type == "s" && int.TryParse(value, out var index) && index >= 0 && index < sharedStrings.Count)
             {
                 return sharedStrings[index];
             }
             // Boolean cells store "1" or "0"; anything other than "1" displays as FALSE.
-            if (type == "b") return valueNode == "1" ? "TRUE" : "FALSE";
+            if (type == "b") return value == "1" ? "TRUE" : "FALSE";
             // Numbers and dates are shown as stored, with no number format applied; a date appears
             // as its serial number.
-            return valueNode;
+            return value;
         }
     }
 }
